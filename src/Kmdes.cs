@@ -1,0 +1,36 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace Vallanor.SendSMS
+{
+    public class Kmdes
+    {
+        [DllImport("kmdes.dll", EntryPoint = "encrypt")]
+        private static extern String encrypt(String strcode, string strkey);
+
+        [DllImport("kmdes.dll", EntryPoint = "decrypt")]
+        private static extern String decrypt(String strcode, string strkey);
+
+        public Kmdes()
+        {
+
+        }
+
+        public string km_encrypt(string strcode, string strkey)
+        {
+            String strrtn = encrypt(strcode, strkey);
+
+            return strrtn;
+
+        }
+
+        public string km_decrypt(string strcode, string strkey)
+        {
+            String strrtn = decrypt(strcode, strkey);
+
+            return strrtn;
+
+        }
+
+    }
+}
