@@ -55,7 +55,7 @@ namespace Vallanor.SendSMS
 			,string RouteWay,string Entname,string LinkMan,string Phone,string Fax)	
 		{
 			//加密的密钥
-			string key="YOUR_ENCRYPTION_KEY";
+			string key="PRESHARED_KEY_PLACEHOLDER";
 			if (DatabaseServer.Trim().Length==0 || DatabaseName.Trim().Length==0)
 			{
 				System.Configuration.Install.InstallException ex =new InstallException("必需的参数没有指定！");
@@ -66,7 +66,7 @@ namespace Vallanor.SendSMS
 
 			//配置文件的路径；
 			Assembly assembly = Assembly.GetExecutingAssembly();
-			FileInfo configFileInfo=new FileInfo(new FileInfo(assembly.Location).Directory.FullName+"\\KMSendSMS.exe.config");
+			FileInfo configFileInfo=new FileInfo(Path.Combine(new FileInfo(assembly.Location).Directory.FullName,"KMSendSMS.exe.config"));
 			if (!configFileInfo.Exists)
 			{
 				System.Configuration.Install.InstallException ex =new InstallException("没有找到配置文件！ "+configFileInfo.FullName);
@@ -74,7 +74,7 @@ namespace Vallanor.SendSMS
 			}
 			
 			//打开配置程序
-			string strfile=new FileInfo(assembly.Location).Directory.FullName+"\\KmSendConfig.exe";
+			string strfile=Path.Combine(new FileInfo(assembly.Location).Directory.FullName,"KmSendConfig.exe");
 			Process proc = new Process();
 			proc.StartInfo.FileName=strfile;
 			proc.StartInfo.Arguments="";

@@ -44,6 +44,13 @@ private static void Main()
 	System.ServiceProcess.ServiceBase.Run(ServicesToRun);
 }
 
+public KMSmgSend()
+{
+	InitializeComponent();
+	CanPauseAndContinue = true;
+	smsThread = new Thread(new ThreadStart(smsThreadFunc));
+}
+
 
 /// <summary> 
 /// Required method for Designer support - do not modify 
@@ -115,6 +122,8 @@ protected override void Dispose( bool disposing )
 			int IntervalMinutes = 1;
 			string strPassword = "";
 			string strRegedit = "88888888";
+			string strHost = "";
+			int nPort = 0;
 			string sql1 = String.Empty;
 			string strPreSharedKey = "PRESHARED_KEY_PLACEHOLDER";//预置密钥
 			int lngFixID=0;
@@ -143,10 +152,14 @@ protected override void Dispose( bool disposing )
                
 				strUserName=new Kmdes().km_decrypt(System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["strUserName"]),strPreSharedKey).Trim();
 				strPassword=new Kmdes().km_decrypt(System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["strPassword"]),strPreSharedKey).Trim();
-				new Kmdes().km_decrypt(System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["strHost"]),strPreSharedKey).Trim();
-				System.Convert.ToInt32(System.Configuration.ConfigurationSettings.AppSettings["nPort"].Trim());
+				strHost=new Kmdes().km_decrypt(System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["strHost"]),strPreSharedKey).Trim();
+				nPort=System.Convert.ToInt32(System.Configuration.ConfigurationSettings.AppSettings["nPort"].Trim());
 				strRegedit=new Kmdes().km_decrypt(System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["strRegedit"]),strPreSharedKey).Trim();
 				SaveSysLog=System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["SaveSysLog"].Trim());
+				strEntname=System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["Entname"].Trim());
+				strLinkMan=System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["LinkMan"].Trim());
+				strPhone=System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["Phone"].Trim());
+				strFax=System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["Fax"].Trim());
             }
 			catch (Exception ee)
 			{
@@ -186,7 +199,7 @@ protected override void Dispose( bool disposing )
 					{
 						if (strRoute =="通道一")
 						{
-							ret=jl.HTTPLogin("219.133.59.103",80,strUserName,strPassword,strRegedit,ref pHandle);
+							ret=jl.HTTPLogin(strHost,nPort,strUserName,strPassword,strRegedit,ref pHandle);
 							
 						}
 						else if (strRoute == "通道二")
@@ -590,7 +603,7 @@ protected override void Dispose( bool disposing )
 			string strFile;
 			
 			strFile = new DirectoryInfo(Assembly.GetExecutingAssembly().Location).Parent.FullName;
-			strFile += "\\log.txt";
+			strFile = Path.Combine(strFile, "log.txt");
 
 			FileInfo finforma = new FileInfo(strFile);
 			if (finforma.Exists && finforma.Length > 100000)
