@@ -1,18 +1,25 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
 using System.Threading;
+using System.Xml;
+using Mono.Data.Sqlite;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Vallanor.SendSMS.Tests
 {
-	// A copy of the build in a temporary folder, where the service runs as its user runs it.
+	// A copy of the build in a temporary folder, where the service is installed and run as its user does it.
 	public class Site : IDisposable
 	{
 		public static readonly string Build = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "bin"), "bin");
+		public static readonly string[] Defaults = { "DatabaseServer=sms.db", "DatabaseUser=sa", "DatabasePsss=pw", "DatabaseName=sms", "IntervalMinutes=0", "strjlid=100", "strUserName=user", "strPassword=secret", "DatabaseType=SQL_SERVER", "RouteWay=通道一", "Entname=Km", "LinkMan=Li", "Phone=123", "Fax=456" };
 		public readonly string Dir = Path.Combine(Path.GetTempPath(), "kmsms-" + Guid.NewGuid().ToString("N"));
+		public int ExitCode;
 
 		public Site()
 		{
@@ -21,14 +28,70 @@ namespace Vallanor.SendSMS.Tests
 				File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)));
 		}
 
-		public string Log { get { return File.Exists(Path.Combine(Dir, "log.txt")) ? File.ReadAllText(Path.Combine(Dir, "log.txt")) : ""; } }
+		public string PathOf(string name) { return Path.Combine(Dir, name); }
 
-		public int Pid { get { return int.Parse(File.ReadAllText(Path.Combine(Dir, "KMSmgSend.lock")).Trim()); } }
+		public string Read(string name) { return File.Exists(PathOf(name)) ? File.ReadAllText(PathOf(name)) : ""; }
+
+		public string Log { get { return Read("log.txt"); } }
+
+		public int Pid
+		{
+			get
+			{
+				int pid;
+				int.TryParse(Read("KMSmgSend.lock").Trim(), out pid);
+				return pid;
+			}
+		}
+
+		public bool Running { get { return Pid > 0 && Directory.Exists("/proc/" + Pid); } }
+
+		// Runs a program of the folder under mono, its standard input given, and returns what it printed.
+		public string Run(string exe, string args, string input = "")
+		{
+			ProcessStartInfo info = new ProcessStartInfo("mono", exe + " " + args);
+			info.WorkingDirectory = Dir;
+			info.UseShellExecute = false;
+			info.RedirectStandardInput = info.RedirectStandardOutput = info.RedirectStandardError = true;
+			info.StandardOutputEncoding = info.StandardErrorEncoding = Encoding.UTF8;
+			using (Process process = Process.Start(info))
+			{
+				process.StandardInput.Write(input);
+				process.StandardInput.Close();
+				string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+				process.WaitForExit();
+				ExitCode = process.ExitCode;
+				return output;
+			}
+		}
+
+		// InstallUtil with the default parameters, those given replacing them.
+		public string Install(params string[] parameters)
+		{
+			return Run("InstallUtil.exe", string.Join(" ", Defaults.Concat(parameters).Select(p => "/" + p)) + " KMSendSMS.exe");
+		}
+
+		public string Setting(string key)
+		{
+			XmlDocument config = new XmlDocument();
+			config.Load(PathOf("KMSendSMS.exe.config"));
+			return ((XmlElement)config.SelectSingleNode("//add[@key='" + key + "']")).GetAttribute("value");
+		}
+
+		public object Sql(string sql)
+		{
+			using (SqliteConnection connection = new SqliteConnection("Data Source=" + PathOf("sms.db") + ";Default Timeout=10"))
+			{
+				connection.Open();
+				using (SqliteCommand command = new SqliteCommand(sql, connection))
+					return command.ExecuteScalar();
+			}
+		}
 
 		public void Start()
 		{
-			Process.Start("mono-service", "-d:" + Dir + " -l:" + Path.Combine(Dir, "KMSmgSend.lock") + " " + Path.Combine(Dir, "KMSendSMS.exe")).WaitForExit();
-			Until(() => File.Exists(Path.Combine(Dir, "KMSmgSend.lock")));
+			Process.Start("mono-service", "-d:" + Dir + " -l:" + PathOf("KMSmgSend.lock") + " " + PathOf("KMSendSMS.exe")).WaitForExit();
+			Until(() => Running);
 		}
 
 		public void Signal(string signal)
@@ -36,7 +99,19 @@ namespace Vallanor.SendSMS.Tests
 			Process.Start("kill", "-" + signal + " " + Pid).WaitForExit();
 		}
 
-		public bool Running { get { return File.Exists("/proc/" + Pid + "/status"); } }
+		public void Stop()
+		{
+			Until(() => Running);
+			Signal("TERM");
+			Until(() => !Running);
+			File.Delete(PathOf("KMSmgSend.lock"));
+		}
+
+		public static string Decrypt(string text)
+		{
+			Type kmdes = Assembly.LoadFrom(Path.Combine(Build, "KMSendSMS.exe")).GetType("Vallanor.SendSMS.Kmdes");
+			return (string)kmdes.GetMethod("km_decrypt").Invoke(Activator.CreateInstance(kmdes), new object[] { text, "PRESHARED_KEY_PLACEHOLDER" });
+		}
 
 		public static void Until(Func<bool> done)
 		{
@@ -47,7 +122,7 @@ namespace Vallanor.SendSMS.Tests
 
 		public void Dispose()
 		{
-			if (File.Exists(Path.Combine(Dir, "KMSmgSend.lock")) && Running)
+			if (Running)
 				Signal("KILL");
 			Directory.Delete(Dir, true);
 		}
@@ -64,6 +139,54 @@ namespace Vallanor.SendSMS.Tests
 				Site.Until(() => site.Log.Contains("短信服务启动"));
 				site.Signal("TERM");
 				Site.Until(() => !site.Running);
+			}
+		}
+	}
+
+	public class InstallerTests
+	{
+		[Fact]
+		public void InstallWritesSettingsCreatesTablesAndStartsTheService()
+		{
+			using (Site site = new Site())
+			{
+				site.Install();
+				Assert.Equal(0, site.ExitCode);
+				Site.Until(() => site.Log.Contains("短信服务启动"));
+				site.Stop();
+				Assert.Equal("sms.db", site.Setting("DatabaseServer"));
+				Assert.Equal("sa|pw|100:user|secret", string.Join("|", new[] { "DatabaseUser", "DatabasePsss", "strUserName", "strPassword" }.Select(key => Site.Decrypt(site.Setting(key)))));
+				Assert.NotEqual("sa", site.Setting("DatabaseUser"));
+				Assert.Equal("Msg_From,Msg_From_Temp,Msg_MyNewLog,Msg_To,Msg_To_Temp,TDA_MSG_From_temp,TDA_MSG_TO_temp",
+					site.Sql("select group_concat(name) from (select name from sqlite_master where name like 'Msg%' or name like 'TDA%' order by name)"));
+				site.Sql("insert into Msg_To_Temp(Msg_To, Msg_Title) values('13912345678', 'hi')");
+				site.Sql("delete from Msg_To_Temp");
+				Assert.Equal("13912345678 hi", site.Sql("select Msg_To || ' ' || Msg_Title from Msg_To"));
+			}
+		}
+
+		[Fact]
+		public void EmptyDatabaseServerFailsTheInstall()
+		{
+			using (Site site = new Site())
+			{
+				Assert.Contains("必需的参数没有指定！", site.Install("DatabaseServer="));
+				Assert.NotEqual(0, site.ExitCode);
+				Assert.False(File.Exists(site.PathOf("KMSmgSend.lock")));
+			}
+		}
+
+		[Fact]
+		public void InstallingAgainKeepsTheReceivedMessages()
+		{
+			using (Site site = new Site())
+			{
+				site.Install();
+				site.Stop();
+				site.Sql("insert into Msg_From values(7, '13912345678', 'kept', '2026-12-01 08:00:00', 'user')");
+				site.Install();
+				site.Stop();
+				Assert.Equal("kept", site.Sql("select Msg_Title from Msg_From where Msg_ID = 7"));
 			}
 		}
 	}
