@@ -54,6 +54,7 @@ namespace Vallanor.SendSMS.Tests
 			info.UseShellExecute = false;
 			info.RedirectStandardInput = info.RedirectStandardOutput = info.RedirectStandardError = true;
 			info.StandardOutputEncoding = info.StandardErrorEncoding = Encoding.UTF8;
+			info.EnvironmentVariables["LANG"] = "C.UTF-8";
 			using (Process process = Process.Start(info))
 			{
 				process.StandardInput.Write(input);
@@ -71,6 +72,20 @@ namespace Vallanor.SendSMS.Tests
 			return Run("InstallUtil.exe", string.Join(" ", Defaults.Concat(parameters).Select(p => "/" + p)) + " KMSendSMS.exe");
 		}
 
+		// KmSendConfig given the gateway's host, when there is one, then the install; the service has started.
+		public void InstallAndStart(string host, params string[] parameters)
+		{
+			if (host != null)
+				Run("KmSendConfig.exe", "", host + "\n");
+			Install(parameters);
+			Until(() => Log.Contains("短信服务启动"));
+		}
+
+		public void Queue(string to, string title, DateTime? time)
+		{
+			Sql("insert into Msg_To_Temp(Msg_To, Msg_Title, Msg_Time) values('" + to + "', '" + title + "', " + (time == null ? "null" : "'" + time.Value.ToString("yyyy-MM-dd HH:mm:ss") + "'") + ")");
+		}
+
 		public string Setting(string key)
 		{
 			XmlDocument config = new XmlDocument();
@@ -86,12 +101,6 @@ namespace Vallanor.SendSMS.Tests
 				using (SqliteCommand command = new SqliteCommand(sql, connection))
 					return command.ExecuteScalar();
 			}
-		}
-
-		public void Start()
-		{
-			Process.Start("mono-service", "-d:" + Dir + " -l:" + PathOf("KMSmgSend.lock") + " " + PathOf("KMSendSMS.exe")).WaitForExit();
-			Until(() => Running);
 		}
 
 		public void Signal(string signal)
@@ -125,21 +134,6 @@ namespace Vallanor.SendSMS.Tests
 			if (Running)
 				Signal("KILL");
 			Directory.Delete(Dir, true);
-		}
-	}
-
-	public class ServiceTests
-	{
-		[Fact]
-		public void StartsAndLogsBesideTheExe()
-		{
-			using (Site site = new Site())
-			{
-				site.Start();
-				Site.Until(() => site.Log.Contains("短信服务启动"));
-				site.Signal("TERM");
-				Site.Until(() => !site.Running);
-			}
 		}
 	}
 
@@ -187,6 +181,87 @@ namespace Vallanor.SendSMS.Tests
 				site.Install();
 				site.Stop();
 				Assert.Equal("kept", site.Sql("select Msg_Title from Msg_From where Msg_ID = 7"));
+			}
+		}
+}
+
+	public class RouteOneTests
+	{
+		public const string Inbox = "13911112222\t2026-12-10 09:00:00\t你好\n13911113333\t2026-12-10 09:05:00\tsecond\n";
+
+		[Fact]
+		public void SendsDueMessagesAndKeepsLaterOnes()
+		{
+			using (Site site = new Site())
+			{
+				site.InstallAndStart("localhost");
+				site.Queue("13900000001", "now", null);
+				site.Queue("13900000002", "past", DateTime.Now.AddHours(-1));
+				site.Queue("13900000003", "later", DateTime.Now.AddDays(1));
+				Site.Until(() => site.Read("sms_outbox.txt").Contains("13900000002\tpast"));
+				Thread.Sleep(1000);
+				Assert.Equal("13900000001\tnow\n13900000002\tpast\n", site.Read("sms_outbox.txt"));
+				Assert.Equal("later", site.Sql("select group_concat(Msg_Title) from Msg_To_Temp"));
+				Assert.Equal("now,past", site.Sql("select group_concat(Msg_Title) from Msg_To where Msg_Time is not null"));
+			}
+		}
+
+		[Fact]
+		public void StoresReceivedMessagesOnce()
+		{
+			using (Site site = new Site())
+			{
+				File.WriteAllText(site.PathOf("sms_inbox.txt"), Inbox);
+				site.InstallAndStart("localhost");
+				Site.Until(() => 2L.Equals(site.Sql("select count(*) from Msg_From")));
+				Thread.Sleep(1000);
+				Assert.Equal("13911112222|你好|2026-12-10 09:00:00|100:user,13911113333|second|2026-12-10 09:05:00|100:user",
+					site.Sql("select group_concat(Msg_From || '|' || Msg_Title || '|' || Msg_Time || '|' || Msg_User_no) from Msg_From"));
+				Site.Until(() => 0L.Equals(site.Sql("select count(*) from Msg_From_Temp")));
+			}
+		}
+
+		[Fact]
+		public void RefusedLoginIsLoggedTriedAgainAndSendsNothing()
+		{
+			using (Site site = new Site())
+			{
+				site.InstallAndStart(null);
+				site.Queue("13900000001", "now", null);
+				Site.Until(() => 2L <= (long)site.Sql("select count(*) from Msg_MyNewLog where log_title = '连接到短信服务器失败. '"));
+				Assert.Contains("HTTPLogin err:-11", site.Log);
+				Assert.False(File.Exists(site.PathOf("sms_outbox.txt")));
+			}
+		}
+
+		[Fact]
+		public void PausesContinuesAndStops()
+		{
+			using (Site site = new Site())
+			{
+				site.InstallAndStart("localhost");
+				site.Signal("USR1");
+				Thread.Sleep(1000);
+				site.Queue("13900000001", "paused", null);
+				Thread.Sleep(2000);
+				Assert.False(File.Exists(site.PathOf("sms_outbox.txt")));
+				site.Signal("USR2");
+				Site.Until(() => site.Read("sms_outbox.txt").Contains("paused"));
+				site.Signal("TERM");
+				Site.Until(() => !site.Running);
+			}
+		}
+
+		[Fact]
+		public void OracleSendsAndReceives()
+		{
+			using (Site site = new Site())
+			{
+				File.WriteAllText(site.PathOf("sms_inbox.txt"), Inbox);
+				site.InstallAndStart("localhost", "DatabaseType=ORACLE");
+				site.Queue("13900000001", "now", null);
+				Site.Until(() => site.Read("sms_outbox.txt") == "13900000001\tnow\n");
+				Site.Until(() => "你好,second".Equals(site.Sql("select group_concat(Msg_Title) from Msg_From")));
 			}
 		}
 	}

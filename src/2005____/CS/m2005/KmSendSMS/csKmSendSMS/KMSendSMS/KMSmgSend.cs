@@ -359,7 +359,7 @@ protected override void Dispose( bool disposing )
 									{
 										try
 										{
-											cmdData.CommandText="update Msg_to_temp set msg_time = getdate()";
+											cmdData.CommandText="update Msg_to_temp set msg_time = getdate() where msg_id = " + _row[0].ToString();
 											cmdData.ExecuteNonQuery();
 											cmdData.CommandText="delete from Msg_to_temp where msg_id = " + _row[0].ToString();
 											cmdData.ExecuteNonQuery();
@@ -421,7 +421,7 @@ protected override void Dispose( bool disposing )
 												{
 													try
 													{
-														cmdData.CommandText="update Msg_to_temp set msg_time = getdate()";
+														cmdData.CommandText="update Msg_to_temp set msg_time = getdate() where msg_id = " + _row[0].ToString();
 														cmdData.ExecuteNonQuery();
 														cmdData.CommandText="delete from Msg_to_temp where msg_id = " + _row[0].ToString();
 														cmdData.ExecuteNonQuery();
@@ -476,9 +476,9 @@ protected override void Dispose( bool disposing )
 							int retget = -1;
 							
 							
-							StringBuilder strMobile =new StringBuilder();
-							StringBuilder strSrcTermId =new StringBuilder();
-							StringBuilder strContent =new StringBuilder();
+							StringBuilder strMobile =new StringBuilder(21);
+							StringBuilder strSrcTermId =new StringBuilder(20);
+							StringBuilder strContent =new StringBuilder(225);
 							strMobile.Length =21;
 							strSrcTermId.Length =20;
 							strContent.Length =225;
