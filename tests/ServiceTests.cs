@@ -185,6 +185,60 @@ namespace Vallanor.SendSMS.Tests
 		}
 }
 
+	public class ServiceTests
+	{
+		[Fact]
+		public void PausesContinuesAndStops()
+		{
+			using (Site site = new Site())
+			{
+				site.InstallAndStart("localhost");
+				site.Signal("USR1");
+				Thread.Sleep(1000);
+				site.Queue("13900000001", "paused", null);
+				Thread.Sleep(2000);
+				Assert.False(File.Exists(site.PathOf("sms_outbox.txt")));
+				site.Signal("USR2");
+				Site.Until(() => site.Read("sms_outbox.txt").Contains("paused"));
+				site.Signal("TERM");
+				Site.Until(() => !site.Running);
+			}
+		}
+
+		[Theory]
+		[InlineData("localhost", "RouteWay=通道一")]
+		[InlineData(null, "RouteWay=通道二")]
+		public void StoresReceivedMessagesOnce(string host, string route)
+		{
+			using (Site site = new Site())
+			{
+				site.InstallAndStart(host, route);
+				File.WriteAllText(site.PathOf("sms_inbox.txt"), RouteOneTests.Inbox);
+				Site.Until(() => 2L.Equals(site.Sql("select count(*) from Msg_From")));
+				Thread.Sleep(1000);
+				Assert.Equal("13911112222|你好|2026-12-10 09:00:00|100:user,13911113333|second|2026-12-10 09:05:00|100:user",
+					site.Sql("select group_concat(Msg_From || '|' || Msg_Title || '|' || Msg_Time || '|' || Msg_User_no) from Msg_From"));
+				Site.Until(() => 0L.Equals(site.Sql("select count(*) from Msg_From_Temp")));
+			}
+		}
+
+		// 通道一 without strHost, 通道二 without Entname: the gateway refuses, every pass.
+		[Theory]
+		[InlineData("连接到短信服务器失败. ", "RouteWay=通道一")]
+		[InlineData("注册信息填写不完整", "RouteWay=通道二", "Entname=")]
+		public void RefusedLoginIsLoggedTriedAgainAndSendsNothing(string message, params string[] parameters)
+		{
+			using (Site site = new Site())
+			{
+				site.InstallAndStart(null, parameters);
+				site.Queue("13912345678", "now", null);
+				Site.Until(() => 2L <= (long)site.Sql("select count(*) from Msg_MyNewLog where log_title = '" + message + "'"));
+				Assert.Contains("登录网站服务器不成功! HTTPLogin err:", site.Log);
+				Assert.False(File.Exists(site.PathOf("sms_outbox.txt")));
+			}
+		}
+	}
+
 	public class RouteOneTests
 	{
 		public const string Inbox = "13911112222\t2026-12-10 09:00:00\t你好\n13911113333\t2026-12-10 09:05:00\tsecond\n";
@@ -207,61 +261,35 @@ namespace Vallanor.SendSMS.Tests
 		}
 
 		[Fact]
-		public void StoresReceivedMessagesOnce()
-		{
-			using (Site site = new Site())
-			{
-				File.WriteAllText(site.PathOf("sms_inbox.txt"), Inbox);
-				site.InstallAndStart("localhost");
-				Site.Until(() => 2L.Equals(site.Sql("select count(*) from Msg_From")));
-				Thread.Sleep(1000);
-				Assert.Equal("13911112222|你好|2026-12-10 09:00:00|100:user,13911113333|second|2026-12-10 09:05:00|100:user",
-					site.Sql("select group_concat(Msg_From || '|' || Msg_Title || '|' || Msg_Time || '|' || Msg_User_no) from Msg_From"));
-				Site.Until(() => 0L.Equals(site.Sql("select count(*) from Msg_From_Temp")));
-			}
-		}
-
-		[Fact]
-		public void RefusedLoginIsLoggedTriedAgainAndSendsNothing()
-		{
-			using (Site site = new Site())
-			{
-				site.InstallAndStart(null);
-				site.Queue("13900000001", "now", null);
-				Site.Until(() => 2L <= (long)site.Sql("select count(*) from Msg_MyNewLog where log_title = '连接到短信服务器失败. '"));
-				Assert.Contains("HTTPLogin err:-11", site.Log);
-				Assert.False(File.Exists(site.PathOf("sms_outbox.txt")));
-			}
-		}
-
-		[Fact]
-		public void PausesContinuesAndStops()
-		{
-			using (Site site = new Site())
-			{
-				site.InstallAndStart("localhost");
-				site.Signal("USR1");
-				Thread.Sleep(1000);
-				site.Queue("13900000001", "paused", null);
-				Thread.Sleep(2000);
-				Assert.False(File.Exists(site.PathOf("sms_outbox.txt")));
-				site.Signal("USR2");
-				Site.Until(() => site.Read("sms_outbox.txt").Contains("paused"));
-				site.Signal("TERM");
-				Site.Until(() => !site.Running);
-			}
-		}
-
-		[Fact]
 		public void OracleSendsAndReceives()
 		{
 			using (Site site = new Site())
 			{
-				File.WriteAllText(site.PathOf("sms_inbox.txt"), Inbox);
 				site.InstallAndStart("localhost", "DatabaseType=ORACLE");
+				File.WriteAllText(site.PathOf("sms_inbox.txt"), Inbox);
 				site.Queue("13900000001", "now", null);
 				Site.Until(() => site.Read("sms_outbox.txt") == "13900000001\tnow\n");
 				Site.Until(() => "你好,second".Equals(site.Sql("select group_concat(Msg_Title) from Msg_From")));
+			}
+		}
+	}
+
+	public class RouteTwoTests
+	{
+		[Fact]
+		public void SendsWellFormedNumbersOnlyAndNotAFourthTime()
+		{
+			using (Site site = new Site())
+			{
+				site.InstallAndStart(null, "RouteWay=通道二");
+				for (int id = 101; id <= 103; id++)
+					site.Sql("insert into Msg_To(Msg_ID, Msg_To, Msg_Title, Msg_Time) values(" + id + ", '13912345679', 'again', datetime('now', 'localtime', '-1 day'))");
+				site.Queue("13912345679", "again", null);
+				site.Queue("12345", "bad", null);
+				site.Queue("13912345678", "good", null);
+				Site.Until(() => 0L.Equals(site.Sql("select count(*) from Msg_To_Temp")));
+				Assert.Equal("13912345678\tgood\n", site.Read("sms_outbox.txt"));
+				Assert.Equal("good", site.Sql("select group_concat(Msg_Title) from Msg_To where Msg_Time is not null and Msg_ID < 100"));
 			}
 		}
 	}
