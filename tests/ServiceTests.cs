@@ -133,6 +133,7 @@ namespace Vallanor.SendSMS.Tests
 		{
 			if (Running)
 				Signal("KILL");
+			Until(() => !Running);
 			Directory.Delete(Dir, true);
 		}
 	}
@@ -233,7 +234,7 @@ namespace Vallanor.SendSMS.Tests
 				site.InstallAndStart(null, parameters);
 				site.Queue("13912345678", "now", null);
 				Site.Until(() => 2L <= (long)site.Sql("select count(*) from Msg_MyNewLog where log_title = '" + message + "'"));
-				Assert.Contains("登录网站服务器不成功! HTTPLogin err:", site.Log);
+				Site.Until(() => site.Log.Contains("登录网站服务器不成功! HTTPLogin err:"));
 				Assert.False(File.Exists(site.PathOf("sms_outbox.txt")));
 			}
 		}
