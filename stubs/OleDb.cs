@@ -12,10 +12,11 @@ namespace System.Data.OleDb
 {
 	public class OleDbConnection
 	{
-		internal SqliteConnection Sqlite = new SqliteConnection();
+		internal SqliteConnection Sqlite;
 
 		public OleDbConnection()
 		{
+			Sqlite = new SqliteConnection();
 		}
 
 		public OleDbConnection(string connectionString)
