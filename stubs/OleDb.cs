@@ -13,6 +13,7 @@ namespace System.Data.OleDb
 	public class OleDbConnection
 	{
 		internal SqliteConnection Sqlite;
+		internal string Provider = "";
 
 		public OleDbConnection()
 		{
@@ -23,8 +24,10 @@ namespace System.Data.OleDb
 		{
 			DbConnectionStringBuilder builder = new DbConnectionStringBuilder();
 			builder.ConnectionString = connectionString;
-			object source;
+			object source, provider;
 			builder.TryGetValue("Data Source", out source);
+			builder.TryGetValue("Provider", out provider);
+			Provider = Convert.ToString(provider);
 			string file = Path.Combine(Path.GetDirectoryName(typeof(OleDbConnection).Assembly.Location), Convert.ToString(source));
 			Sqlite = new SqliteConnection("Data Source=" + file + ";Default Timeout=10;Journal Mode=Wal");
 		}
@@ -88,7 +91,7 @@ namespace System.Data.OleDb
 		{
 			int n = 0;
 			string sql = Regex.Replace(CommandText, @"'[^']*'|\?", m => m.Value == "?" ? "@p" + n++ : m.Value);
-			SqliteCommand command = new SqliteCommand(Dialect.ToSqlite(sql, Connection.Sqlite), Connection.Sqlite);
+			SqliteCommand command = new SqliteCommand(Dialect.ToSqlite(sql, Connection), Connection.Sqlite);
 			for (int i = 0; i < Parameters.Count; i++)
 				command.Parameters.AddWithValue("@p" + i, Parameters[i]);
 			return command;
@@ -139,37 +142,42 @@ namespace System.Data.OleDb
 		}
 	}
 
-	// The T-SQL and Oracle phrases of KMSmgSend and ProjectInstaller, in SQLite.
+	// The T-SQL (SQLOLEDB) and Oracle (MSDAORA) phrases of KMSmgSend and ProjectInstaller, in SQLite;
+	// a provider's phrases only on its connections, so that the other's fail there as on its server.
 	internal static class Dialect
 	{
 		private const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.Singleline;
 
 		private static readonly string[,] Phrases =
 		{
-			{ @"convert\(char\(10\),\s*dateadd\(day,\s*-2,\s*getdate\(\s*\)\s*\),\s*120\)", "date('now','localtime','-2 days')" },
-			{ @"to_char\(trunc\(sysdate\s*-\s*2\),\s*'[^']*'\)", "datetime('now','localtime','-2 days','start of day')" },
-			{ @"to_char\(sysdate,\s*'[^']*'\)|getdate\(\s*\)|\bsysdate\b", "datetime('now','localtime')" },
-			{ @"\b(isnull|nvl)\(", "ifnull(" },
-			{ @"^\s*if\s+not\s+exists\s*\((.*)\)\s*(insert\s+into\s+\w+\s*\([^)]*\))\s*values\s*\((.*)\)\s*$", "$2 select $3 where not exists($1)" },
-			{ @"if\s+exists\s*\(\s*select\s+1\s+from\s+sysobjects\s+where\s+id\s*=\s*object_id\('(\w+)'\)[^)]*\)\s*drop\s+(table|trigger)\s+\w+", "drop $2 if exists $1;" },
-			{ @"\)\s*create\s+table\b", ");create table" },
-			{ @"numeric\(15\)\s+identity", "integer primary key autoincrement" },
-			{ @"primary\s+key\s+nonclustered", "unique" },
-			{ @"\bdbo\.", "" },
+			{ "SQLOLEDB", @"convert\(char\(10\),\s*dateadd\(day,\s*-2,\s*getdate\(\s*\)\s*\),\s*120\)", "date('now','localtime','-2 days')" },
+			{ "MSDAORA", @"to_char\(trunc\(sysdate\s*-\s*2\),\s*'[^']*'\)", "datetime('now','localtime','-2 days','start of day')" },
+			{ "MSDAORA", @"to_char\(sysdate,\s*'[^']*'\)|\bsysdate\b", "datetime('now','localtime')" },
+			{ "SQLOLEDB", @"getdate\(\s*\)", "datetime('now','localtime')" },
+			{ "SQLOLEDB", @"\bisnull\(", "ifnull(" },
+			{ "MSDAORA", @"\bnvl\(", "ifnull(" },
+			{ "SQLOLEDB", @"^\s*if\s+not\s+exists\s*\((.*)\)\s*(insert\s+into\s+\w+\s*\([^)]*\))\s*values\s*\((.*)\)\s*$", "$2 select $3 where not exists($1)" },
+			{ "SQLOLEDB", @"if\s+exists\s*\(\s*select\s+1\s+from\s+sysobjects\s+where\s+id\s*=\s*object_id\('(\w+)'\)[^)]*\)\s*drop\s+(table|trigger)\s+\w+", "drop $2 if exists $1;" },
+			{ "SQLOLEDB", @"\bsysobjects\s+where\s+id\s*=\s*object_id\('(\w+)'\)\s+and\s+type\s*=\s*'U'", "sqlite_master where type = 'table' and name = '$1'" },
+			{ "SQLOLEDB", @"\)\s*create\s+table\b", ");create table" },
+			{ "SQLOLEDB", @"numeric\(15\)\s+identity", "integer primary key autoincrement" },
+			{ "SQLOLEDB", @"primary\s+key\s+nonclustered", "unique" },
+			{ "SQLOLEDB", @"\bdbo\.", "" },
 		};
 
 		private static readonly Regex Trigger = new Regex(@"^\s*create\s+trigger\s+(\w+)\s+on\s+(\w+)\s+for\s+delete\s+as\s+begin(.*)end\s*$", Options);
 
-		public static string ToSqlite(string sql, SqliteConnection connection)
+		public static string ToSqlite(string sql, OleDbConnection connection)
 		{
 			for (int i = 0; i < Phrases.GetLength(0); i++)
-				sql = Regex.Replace(sql, Phrases[i, 0], Phrases[i, 1], Options);
+				if (connection.Provider.StartsWith(Phrases[i, 0], StringComparison.OrdinalIgnoreCase))
+					sql = Regex.Replace(sql, Phrases[i, 1], Phrases[i, 2], Options);
 			Match trigger = Trigger.Match(sql);
 			if (!trigger.Success)
 				return sql;
 			// SQL Server's deleted: the deleted rows with all of the table's columns.
 			List<string> columns = new List<string>();
-			using (SqliteCommand info = new SqliteCommand("pragma table_info(" + trigger.Groups[2].Value + ")", connection))
+			using (SqliteCommand info = new SqliteCommand("pragma table_info(" + trigger.Groups[2].Value + ")", connection.Sqlite))
 			using (SqliteDataReader reader = info.ExecuteReader())
 				while (reader.Read())
 					columns.Add("old." + reader["name"] + " " + reader["name"]);

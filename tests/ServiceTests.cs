@@ -209,11 +209,12 @@ namespace Vallanor.SendSMS.Tests
 		[Theory]
 		[InlineData("localhost", "RouteWay=通道一")]
 		[InlineData(null, "RouteWay=通道二")]
-		public void StoresReceivedMessagesOnce(string host, string route)
+		[InlineData(null, "RouteWay=通道二", "DatabaseType=ORACLE")]
+		public void StoresReceivedMessagesOnce(string host, params string[] parameters)
 		{
 			using (Site site = new Site())
 			{
-				site.InstallAndStart(host, route);
+				site.InstallAndStart(host, parameters);
 				File.WriteAllText(site.PathOf("sms_inbox.txt"), RouteOneTests.Inbox);
 				Site.Until(() => 2L.Equals(site.Sql("select count(*) from Msg_From")));
 				Thread.Sleep(1000);
@@ -271,6 +272,24 @@ namespace Vallanor.SendSMS.Tests
 				site.Queue("13900000001", "now", null);
 				Site.Until(() => site.Read("sms_outbox.txt") == "13900000001\tnow\n");
 				Site.Until(() => "你好,second".Equals(site.Sql("select group_concat(Msg_Title) from Msg_From")));
+				Assert.Equal("13900000001\tnow\n", site.Read("sms_outbox.txt"));
+				Assert.Equal("now", site.Sql("select group_concat(Msg_Title) from Msg_To where Msg_Time is not null"));
+			}
+		}
+
+		// A received message deleted from Msg_From is not fetched again: receiving goes on after the last one stored.
+		[Fact]
+		public void ReceivesAfterTheLastStoredMessage()
+		{
+			using (Site site = new Site())
+			{
+				site.InstallAndStart("localhost");
+				File.WriteAllText(site.PathOf("sms_inbox.txt"), Inbox);
+				Site.Until(() => 2L.Equals(site.Sql("select count(*) from Msg_From")));
+				site.Sql("delete from Msg_From where Msg_ID = 1");
+				File.AppendAllText(site.PathOf("sms_inbox.txt"), "13911114444\t2026-12-10 09:10:00\tthird\n");
+				Site.Until(() => 1L.Equals(site.Sql("select count(*) from Msg_From where Msg_ID = 3")));
+				Assert.Equal("second,third", site.Sql("select group_concat(Msg_Title) from Msg_From"));
 			}
 		}
 	}

@@ -112,8 +112,7 @@ namespace Vallanor.SendSMS
 
 		public int YM_UnRegister(string strSN)
 		{
-			UnRegister(strSN);
-			return 0;
+			return UnRegister(strSN);
 		}
 
 		public int YM_SendSMS(string strSN,string strTel,string strMsg,string priority)

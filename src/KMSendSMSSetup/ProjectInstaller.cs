@@ -168,16 +168,15 @@ namespace Vallanor.SendSMS
 			comData=new OleDbCommand();
 			comData.Connection=conData;
 
-			string sqlT="select distinct Msg_ID from Msg_From";
+			string sqlT="select count(*) from sysobjects where id = object_id('Msg_From') and type = 'U'";
 
-			bool isTrue=false;
+			bool isTrue=true;
 			try			
 			{				
 				conData.Open();				
 			
 				comData.CommandText=sqlT;
-				comData.ExecuteNonQuery();
-				isTrue=true;
+				isTrue=Convert.ToInt32(comData.ExecuteScalar())>0;
 			}
 			catch
 			{}

@@ -359,7 +359,7 @@ protected override void Dispose( bool disposing )
 									{
 										try
 										{
-											cmdData.CommandText="update Msg_to_temp set msg_time = getdate() where msg_id = " + _row[0].ToString();
+											cmdData.CommandText="update Msg_to_temp set msg_time = "+(strDBType=="ORACLE" ? "sysdate" : "getdate()")+" where msg_id = " + _row[0].ToString();
 											cmdData.ExecuteNonQuery();
 											cmdData.CommandText="delete from Msg_to_temp where msg_id = " + _row[0].ToString();
 											cmdData.ExecuteNonQuery();
@@ -421,7 +421,7 @@ protected override void Dispose( bool disposing )
 												{
 													try
 													{
-														cmdData.CommandText="update Msg_to_temp set msg_time = getdate() where msg_id = " + _row[0].ToString();
+														cmdData.CommandText="update Msg_to_temp set msg_time = "+(strDBType=="ORACLE" ? "sysdate" : "getdate()")+" where msg_id = " + _row[0].ToString();
 														cmdData.ExecuteNonQuery();
 														cmdData.CommandText="delete from Msg_to_temp where msg_id = " + _row[0].ToString();
 														cmdData.ExecuteNonQuery();
@@ -468,7 +468,7 @@ protected override void Dispose( bool disposing )
 						{
 							cmdData.CommandText="select nvl(max(msg_id),0) from Msg_From_Temp";	
 						}
-						lngFixID= System.Convert.ToInt32(cmdData.ExecuteScalar().ToString());
+						lngFixID= Math.Max(lngFixID, System.Convert.ToInt32(cmdData.ExecuteScalar().ToString()));
 						if (strRoute=="通道一")
 						{
 							
@@ -558,11 +558,11 @@ protected override void Dispose( bool disposing )
 									}
 									else if (strDBType=="ORACLE")
 									{
-										cmdData.CommandText="select count(*) from Msg_From_Temp where msg_id="+pnMsgID;
-										object objNotNullCount=cmdData.ExecuteScalar();
+										cmdData.CommandText="select count(*) from Msg_From where Msg_From=? and Msg_Title=? and Msg_time=?";
+										object objNotNullCount=ParamCommand(conData, cmdData.CommandText, mobile, contention, createdatetime).ExecuteScalar();
 										if (Convert.ToInt32(objNotNullCount)==0)
 										{
-											cmdData.CommandText="insert into Msg_From_Temp(Msg_Id,Msg_From,Msg_Title,Msg_time,Msg_User_no) values("+pnMsgID+",?,?,?,?)";
+											cmdData.CommandText="insert into Msg_From_Temp(Msg_Id,Msg_From,Msg_Title,Msg_time,Msg_User_no) values("+(lngFixID+it+1)+",?,?,?,?)";
 											ParamCommand(conData, cmdData.CommandText, YM.Mobiles1[it], YM.Contention1[it], YM.Createdatetime1[it], strUserName).ExecuteNonQuery();
 										}
 									}
