@@ -92,8 +92,7 @@ namespace Vallanor.SendSMS
 
         public int Logout(IntPtr pHandle)
         {
-            JL.JL_Logout(pHandle);
-            return 0;
+            return JL.JL_Logout(pHandle);
         }
 
         public int ReceiveSM(IntPtr pHandle, int nLastMsgId)

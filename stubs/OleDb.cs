@@ -156,6 +156,7 @@ namespace System.Data.OleDb
 			{ "SQLOLEDB", @"getdate\(\s*\)", "datetime('now','localtime')" },
 			{ "SQLOLEDB", @"\bisnull\(", "ifnull(" },
 			{ "MSDAORA", @"\bnvl\(", "ifnull(" },
+			{ "SQLOLEDB", @"^\s*set\s+identity_insert\s+\w+\s+on\s+", "" },
 			{ "SQLOLEDB", @"^\s*if\s+not\s+exists\s*\((.*)\)\s*(insert\s+into\s+\w+\s*\([^)]*\))\s*values\s*\((.*)\)\s*$", "$2 select $3 where not exists($1)" },
 			{ "SQLOLEDB", @"if\s+exists\s*\(\s*select\s+1\s+from\s+sysobjects\s+where\s+id\s*=\s*object_id\('(\w+)'\)[^)]*\)\s*drop\s+(table|trigger)\s+\w+", "drop $2 if exists $1;" },
 			{ "SQLOLEDB", @"\bsysobjects\s+where\s+id\s*=\s*object_id\('(\w+)'\)\s+and\s+type\s*=\s*'U'", "sqlite_master where type = 'table' and name = '$1'" },

@@ -224,6 +224,24 @@ namespace Vallanor.SendSMS.Tests
 			}
 		}
 
+		// A received message deleted from Msg_From is not fetched or stored again: receiving goes on after the last one.
+		[Theory]
+		[InlineData("localhost", "RouteWay=通道一")]
+		[InlineData(null, "RouteWay=通道二")]
+		public void ReceivesOnlyAfterTheLastStoredMessage(string host, string route)
+		{
+			using (Site site = new Site())
+			{
+				site.InstallAndStart(host, route);
+				File.WriteAllText(site.PathOf("sms_inbox.txt"), RouteOneTests.Inbox);
+				Site.Until(() => 2L.Equals(site.Sql("select count(*) from Msg_From")));
+				site.Sql("delete from Msg_From where Msg_ID = 1");
+				File.AppendAllText(site.PathOf("sms_inbox.txt"), "13911114444\t2026-12-10 09:10:00\tthird\n");
+				Site.Until(() => 1L.Equals(site.Sql("select count(*) from Msg_From where Msg_Title = 'third'")));
+				Assert.Equal("second,third", site.Sql("select group_concat(Msg_Title) from Msg_From"));
+			}
+		}
+
 		// 通道一 without strHost, 通道二 without Entname: the gateway refuses, every pass.
 		[Theory]
 		[InlineData("连接到短信服务器失败. ", "RouteWay=通道一")]
@@ -274,22 +292,6 @@ namespace Vallanor.SendSMS.Tests
 				Site.Until(() => "你好,second".Equals(site.Sql("select group_concat(Msg_Title) from Msg_From")));
 				Assert.Equal("13900000001\tnow\n", site.Read("sms_outbox.txt"));
 				Assert.Equal("now", site.Sql("select group_concat(Msg_Title) from Msg_To where Msg_Time is not null"));
-			}
-		}
-
-		// A received message deleted from Msg_From is not fetched again: receiving goes on after the last one stored.
-		[Fact]
-		public void ReceivesAfterTheLastStoredMessage()
-		{
-			using (Site site = new Site())
-			{
-				site.InstallAndStart("localhost");
-				File.WriteAllText(site.PathOf("sms_inbox.txt"), Inbox);
-				Site.Until(() => 2L.Equals(site.Sql("select count(*) from Msg_From")));
-				site.Sql("delete from Msg_From where Msg_ID = 1");
-				File.AppendAllText(site.PathOf("sms_inbox.txt"), "13911114444\t2026-12-10 09:10:00\tthird\n");
-				Site.Until(() => 1L.Equals(site.Sql("select count(*) from Msg_From where Msg_ID = 3")));
-				Assert.Equal("second,third", site.Sql("select group_concat(Msg_Title) from Msg_From"));
 			}
 		}
 	}

@@ -492,7 +492,7 @@ protected override void Dispose( bool disposing )
 									{
 										if (strDBType=="SQL_SERVER")
 										{
-											cmdData.CommandText="if not exists(select 1 from Msg_From_Temp where msg_id="+pnMsgID+" ) insert into Msg_From_Temp(Msg_Id,Msg_From,Msg_Title,Msg_time,Msg_User_no) values("+pnMsgID+",?,?,?,?)";
+											cmdData.CommandText="set identity_insert Msg_From_Temp on if not exists(select 1 from Msg_From_Temp where msg_id="+pnMsgID+" ) insert into Msg_From_Temp(Msg_Id,Msg_From,Msg_Title,Msg_time,Msg_User_no) values("+pnMsgID+",?,?,?,?)";
 											ParamCommand(conData, cmdData.CommandText, strMobile.ToString(), strContent.ToString(), strSrcTermId.ToString(), strUserName).ExecuteNonQuery();
 										}
 										else if (strDBType=="ORACLE")
@@ -567,6 +567,7 @@ protected override void Dispose( bool disposing )
 										}
 									}
 								}
+								YM.index=-1;
 							}
 							if (retym ==101)
 							{
