@@ -221,20 +221,7 @@ namespace Vallanor.SendSMS.Tests
 				Assert.Equal("13911112222|你好|2026-12-10 09:00:00|100:user,13911113333|second|2026-12-10 09:05:00|100:user",
 					site.Sql("select group_concat(Msg_From || '|' || Msg_Title || '|' || Msg_Time || '|' || Msg_User_no) from Msg_From"));
 				Site.Until(() => 0L.Equals(site.Sql("select count(*) from Msg_From_Temp")));
-			}
-		}
-
-		// A received message deleted from Msg_From is not fetched or stored again: receiving goes on after the last one.
-		[Theory]
-		[InlineData("localhost", "RouteWay=通道一")]
-		[InlineData(null, "RouteWay=通道二")]
-		public void ReceivesOnlyAfterTheLastStoredMessage(string host, string route)
-		{
-			using (Site site = new Site())
-			{
-				site.InstallAndStart(host, route);
-				File.WriteAllText(site.PathOf("sms_inbox.txt"), RouteOneTests.Inbox);
-				Site.Until(() => 2L.Equals(site.Sql("select count(*) from Msg_From")));
+				// One deleted from Msg_From is not fetched or stored again: receiving goes on after the last one.
 				site.Sql("delete from Msg_From where Msg_ID = 1");
 				File.AppendAllText(site.PathOf("sms_inbox.txt"), "13911114444\t2026-12-10 09:10:00\tthird\n");
 				Site.Until(() => 1L.Equals(site.Sql("select count(*) from Msg_From where Msg_Title = 'third'")));
