@@ -66,7 +66,7 @@ namespace Vallanor.SendSMS
 
         public int HTTPLogin(string strHost, int nPort, string strUserId, string strPassword, string strRegCode, ref IntPtr pHandle)
         {
-            int rtnValue = JL.JL_HTTPLogin(
+            return JL.JL_HTTPLogin(
                 strHost,
                 nPort,
                 strUserId,
@@ -74,12 +74,11 @@ namespace Vallanor.SendSMS
                 strRegCode,
                 ref pHandle
                 );
-            return rtnValue;
         }
 
         public int TCPLogin(string strHost, int nPort, string strUserId, string strPassword, int nType, ref IntPtr pHandle)
         {
-            int rtnValue = JL.JL_TCPLogin(
+            return JL.JL_TCPLogin(
                     strHost,
                     nPort,
                     strUserId,
@@ -87,7 +86,6 @@ namespace Vallanor.SendSMS
                     nType,
                     ref pHandle
                     );
-            return rtnValue;
         }
 
         public int Logout(IntPtr pHandle)
@@ -97,62 +95,52 @@ namespace Vallanor.SendSMS
 
         public int ReceiveSM(IntPtr pHandle, int nLastMsgId)
         {
-            int rtnValue = JL.JL_ReceiveSM(pHandle, nLastMsgId);
-            return rtnValue;
+            return JL.JL_ReceiveSM(pHandle, nLastMsgId);
         }
 
         public int GetAccountBalance(IntPtr pHandle, ref float fBalance)
         {
-            int rtnValue = JL.JL_GetAccountBalance(pHandle, ref fBalance);
-            return rtnValue;
+            return JL.JL_GetAccountBalance(pHandle, ref fBalance);
         }
 
         public int GetAccountPrice(IntPtr pHandle, ref float fPrice)
         {
-            int rtnValue = JL.JL_GetAccountPrice(pHandle, ref fPrice);
-            return rtnValue;
+            return JL.JL_GetAccountPrice(pHandle, ref fPrice);
         }
 
         public int GetAccountType(IntPtr pHandle, ref int nType)
         {
-            int rtnValue = JL.JL_GetAccountType(pHandle, ref nType);
-            return rtnValue;
+            return JL.JL_GetAccountType(pHandle, ref nType);
         }
 
         public int GetAccountRegTime(IntPtr pHandle, StringBuilder strDate)
         {
-            int rtnValue = JL.JL_GetAccountRegTime(pHandle, strDate);
-            return rtnValue;
+            return JL.JL_GetAccountRegTime(pHandle, strDate);
         }
 
         public int GetAccountDenyTime(IntPtr pHandle, StringBuilder strDate)
         {
-            int rtnValue = JL.JL_GetAccountDenyTime(pHandle, strDate);
-            return rtnValue;
+            return JL.JL_GetAccountDenyTime(pHandle, strDate);
         }
         public int SendMsg(IntPtr pHandle, string fPhone, string tphone, string content, string stime)
         {
-            int rtnValue = JL.JL_SendMsg(pHandle, fPhone, tphone, content, stime); ;
-            return rtnValue;
+            return JL.JL_SendMsg(pHandle, fPhone, tphone, content, stime);
         }
 
         public int GetSendCount(IntPtr pHandle, string strStartDate, string strEndDate, ref int nCountWaitSend, ref int nCountTestSend)
         {
-            int rtnValue = JL.JL_GetSendCount(pHandle, strStartDate, strEndDate, ref nCountWaitSend, ref nCountTestSend);
-            return rtnValue;
+            return JL.JL_GetSendCount(pHandle, strStartDate, strEndDate, ref nCountWaitSend, ref nCountTestSend);
         }
 
         public int ModifyPassword(IntPtr pHandle, string strNewPassword)
         {
-            int rtnValue = JL.JL_ModifyPassword(pHandle, strNewPassword);
-            return rtnValue;
+            return JL.JL_ModifyPassword(pHandle, strNewPassword);
         }
 
         //返回接受短信内容
         public int GetOneSM(IntPtr pHandle, ref int pnMsgID, System.Text.StringBuilder strFrom, StringBuilder strCreateTime, StringBuilder strContent)
         {
-            int rtnValue = JL.JL_GetOneSM(pHandle, ref pnMsgID, strFrom, strCreateTime, strContent);
-            return rtnValue;
+            return JL.JL_GetOneSM(pHandle, ref pnMsgID, strFrom, strCreateTime, strContent);
         }
         //返回相应码，注意返回码找回错误状态
         public string Message(int bRtn)

@@ -18,17 +18,13 @@ namespace Vallanor.SendSMS
 
         public string km_encrypt(string strcode, string strkey)
         {
-            String strrtn = encrypt(strcode, strkey);
-
-            return strrtn;
+            return encrypt(strcode, strkey);
 
         }
 
         public string km_decrypt(string strcode, string strkey)
         {
-            String strrtn = decrypt(strcode, strkey);
-
-            return strrtn;
+            return decrypt(strcode, strkey);
 
         }
 

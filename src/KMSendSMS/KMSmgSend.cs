@@ -498,8 +498,7 @@ protected override void Dispose( bool disposing )
 										else if (strDBType=="ORACLE")
 										{
 											cmdData.CommandText="select count(msg_id) from Msg_From_Temp where msg_id="+pnMsgID;
-											object objNotNullCount=cmdData.ExecuteScalar();
-											if (Convert.ToInt32(objNotNullCount)==0)
+											if (Convert.ToInt32(cmdData.ExecuteScalar())==0)
 											{
 												cmdData.CommandText="insert into Msg_From_Temp(Msg_Id,Msg_From,Msg_Title,Msg_time,Msg_User_no) values("+pnMsgID+",?,?,?,?)";
 												ParamCommand(conData, cmdData.CommandText, strMobile.ToString(), strContent.ToString(), strSrcTermId.ToString(), strUserName).ExecuteNonQuery();
@@ -559,8 +558,7 @@ protected override void Dispose( bool disposing )
 									else if (strDBType=="ORACLE")
 									{
 										cmdData.CommandText="select count(*) from Msg_From where Msg_From=? and Msg_Title=? and Msg_time=?";
-										object objNotNullCount=ParamCommand(conData, cmdData.CommandText, mobile, contention, createdatetime).ExecuteScalar();
-										if (Convert.ToInt32(objNotNullCount)==0)
+										if (Convert.ToInt32(ParamCommand(conData, cmdData.CommandText, mobile, contention, createdatetime).ExecuteScalar())==0)
 										{
 											cmdData.CommandText="insert into Msg_From_Temp(Msg_Id,Msg_From,Msg_Title,Msg_time,Msg_User_no) values("+(lngFixID+it+1)+",?,?,?,?)";
 											ParamCommand(conData, cmdData.CommandText, YM.Mobiles1[it], YM.Contention1[it], YM.Createdatetime1[it], strUserName).ExecuteNonQuery();

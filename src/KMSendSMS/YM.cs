@@ -106,8 +106,7 @@ namespace Vallanor.SendSMS
 
 		public int YM_register(string strSN,string strPassWord,string strEntname, string strLinkMan,string strPhone,string strFax)
 		{
-			int res = Register(strSN,strPassWord,strEntname,strLinkMan,strPhone,"1","1",strFax,"1","1");
-			return res;
+			return Register(strSN,strPassWord,strEntname,strLinkMan,strPhone,"1","1",strFax,"1","1");
 		}
 
 		public int YM_UnRegister(string strSN)
@@ -117,8 +116,7 @@ namespace Vallanor.SendSMS
 
 		public int YM_SendSMS(string strSN,string strTel,string strMsg,string priority)
 		{
-			int res = SendSMS(strSN,strTel,strMsg,priority);
-			return res;
+			return SendSMS(strSN,strTel,strMsg,priority);
 		}
 	
 		public int YM_ReceiveSMS(string strSN)
@@ -258,12 +256,7 @@ namespace Vallanor.SendSMS
 
 		private static void getSMSContent(string mobile, string senderaddi,string recvaddi, string ct, string sd, ref int flag)
 		{			
-			string strmob1=mobile;							//短信发送号码或手机号码；			
-			string strcontent1=ct;							//短信内容—已经是GBK，不需要转换了；			
-			string strcreatetime1=sd;						//短信发送日期		
-	
-			int iFlag = flag;
-			if (iFlag == 1)
+			if (flag == 1)
 			{
 				if(index < 0)
 				{
@@ -271,9 +264,9 @@ namespace Vallanor.SendSMS
 				}
 				if (index < Mobiles1.Length && index < Contention1.Length && index < Createdatetime1.Length)
 				{
-					Mobiles1   [index] = strmob1;
-					Contention1[index] = strcontent1;
-					Createdatetime1[index] = strcreatetime1;
+					Mobiles1   [index] = mobile;				//短信发送号码或手机号码；
+					Contention1[index] = ct;					//短信内容—已经是GBK，不需要转换了；
+					Createdatetime1[index] = sd;			//短信发送日期
 					index++;
 				}
 			}

@@ -58,8 +58,7 @@ namespace Vallanor.SendSMS
 			string key="PRESHARED_KEY_PLACEHOLDER";
 			if (DatabaseServer.Trim().Length==0 || DatabaseName.Trim().Length==0)
 			{
-				System.Configuration.Install.InstallException ex =new InstallException("必需的参数没有指定！");
-				throw ex;
+				throw new InstallException("必需的参数没有指定！");
 			}
 			
 				
@@ -69,8 +68,7 @@ namespace Vallanor.SendSMS
 			FileInfo configFileInfo=new FileInfo(Path.Combine(new FileInfo(assembly.Location).Directory.FullName,"KMSendSMS.exe.config"));
 			if (!configFileInfo.Exists)
 			{
-				System.Configuration.Install.InstallException ex =new InstallException("没有找到配置文件！ "+configFileInfo.FullName);
-				throw ex;
+				throw new InstallException("没有找到配置文件！ "+configFileInfo.FullName);
 			}
 			
 			//打开配置程序
@@ -354,8 +352,7 @@ namespace Vallanor.SendSMS
 			}
 			catch(Exception ex)
 			{
-				Exception exMsg=new Exception(ex.Message+"\n"+name);
-				throw exMsg;
+				throw new Exception(ex.Message+"\n"+name);
 			}
 		}
 		
