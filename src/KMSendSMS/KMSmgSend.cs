@@ -139,27 +139,27 @@ protected override void Dispose( bool disposing )
 			try 
 			{
 				IntervalMinutes = System.Convert.ToInt32(System.Configuration.ConfigurationSettings.AppSettings["IntervalMinutes"].Trim());
-				strRoute=System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["RouteWay"].Trim());
-				strDBType=System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["DatabaseType"].Trim());
+				strRoute=System.Configuration.ConfigurationSettings.AppSettings["RouteWay"].Trim();
+				strDBType=System.Configuration.ConfigurationSettings.AppSettings["DatabaseType"].Trim();
 				if(strDBType=="SQL_SERVER")
                 {
-					connectionString="Provider=SQLOLEDB.1;Persist Security Info=False;Data Source="+System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["DatabaseServer"].Trim())+";User Id="+new Kmdes().km_decrypt(System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["DatabaseUser"]),strPreSharedKey).Trim()+";Password="+new Kmdes().km_decrypt(System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["DatabasePsss"]),strPreSharedKey).Trim()+";Initial Catalog="+System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["DatabaseName"].Trim());
+					connectionString="Provider=SQLOLEDB.1;Persist Security Info=False;Data Source="+System.Configuration.ConfigurationSettings.AppSettings["DatabaseServer"].Trim()+";User Id="+new Kmdes().km_decrypt(System.Configuration.ConfigurationSettings.AppSettings["DatabaseUser"],strPreSharedKey).Trim()+";Password="+new Kmdes().km_decrypt(System.Configuration.ConfigurationSettings.AppSettings["DatabasePsss"],strPreSharedKey).Trim()+";Initial Catalog="+System.Configuration.ConfigurationSettings.AppSettings["DatabaseName"].Trim();
 				}
 				else if(strDBType=="ORACLE")
 				{
-					connectionString="Provider=MSDAORA.1;User ID="+new Kmdes().km_decrypt(System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["DatabaseUser"]),strPreSharedKey).Trim()+";Data Source="+System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["DatabaseServer"].Trim())+";Persist Security Info=False;Password="+new Kmdes().km_decrypt(System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["DatabasePsss"]),strPreSharedKey).Trim();
+					connectionString="Provider=MSDAORA.1;User ID="+new Kmdes().km_decrypt(System.Configuration.ConfigurationSettings.AppSettings["DatabaseUser"],strPreSharedKey).Trim()+";Data Source="+System.Configuration.ConfigurationSettings.AppSettings["DatabaseServer"].Trim()+";Persist Security Info=False;Password="+new Kmdes().km_decrypt(System.Configuration.ConfigurationSettings.AppSettings["DatabasePsss"],strPreSharedKey).Trim();
 				}
                
-				strUserName=new Kmdes().km_decrypt(System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["strUserName"]),strPreSharedKey).Trim();
-				strPassword=new Kmdes().km_decrypt(System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["strPassword"]),strPreSharedKey).Trim();
-				strHost=new Kmdes().km_decrypt(System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["strHost"]),strPreSharedKey).Trim();
+				strUserName=new Kmdes().km_decrypt(System.Configuration.ConfigurationSettings.AppSettings["strUserName"],strPreSharedKey).Trim();
+				strPassword=new Kmdes().km_decrypt(System.Configuration.ConfigurationSettings.AppSettings["strPassword"],strPreSharedKey).Trim();
+				strHost=new Kmdes().km_decrypt(System.Configuration.ConfigurationSettings.AppSettings["strHost"],strPreSharedKey).Trim();
 				nPort=System.Convert.ToInt32(System.Configuration.ConfigurationSettings.AppSettings["nPort"].Trim());
-				strRegedit=new Kmdes().km_decrypt(System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["strRegedit"]),strPreSharedKey).Trim();
-				SaveSysLog=System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["SaveSysLog"].Trim());
-				strEntname=System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["Entname"].Trim());
-				strLinkMan=System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["LinkMan"].Trim());
-				strPhone=System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["Phone"].Trim());
-				strFax=System.Convert.ToString(System.Configuration.ConfigurationSettings.AppSettings["Fax"].Trim());
+				strRegedit=new Kmdes().km_decrypt(System.Configuration.ConfigurationSettings.AppSettings["strRegedit"],strPreSharedKey).Trim();
+				SaveSysLog=System.Configuration.ConfigurationSettings.AppSettings["SaveSysLog"].Trim();
+				strEntname=System.Configuration.ConfigurationSettings.AppSettings["Entname"].Trim();
+				strLinkMan=System.Configuration.ConfigurationSettings.AppSettings["LinkMan"].Trim();
+				strPhone=System.Configuration.ConfigurationSettings.AppSettings["Phone"].Trim();
+				strFax=System.Configuration.ConfigurationSettings.AppSettings["Fax"].Trim();
             }
 			catch (Exception ee)
 			{
@@ -230,7 +230,7 @@ protected override void Dispose( bool disposing )
 						if (ret < 0)
 						{
 							WriteLog("登录网站服务器不成功! HTTPLogin err:" + ret);
-							cmdData.CommandText ="insert into Msg_MyNewLog(log_time,log_title) values('" +System.DateTime.Now.ToString()+ "','"+jl.Message(ret).ToString()+"')";
+							cmdData.CommandText ="insert into Msg_MyNewLog(log_time,log_title) values('" +System.DateTime.Now.ToString()+ "','"+jl.Message(ret)+"')";
 							cmdData.ExecuteNonQuery();
 						
 							jl.Logout(pHandle);
@@ -243,7 +243,7 @@ protected override void Dispose( bool disposing )
 						if (ret!= 1)
 						{
 							WriteLog("登录网站服务器不成功! HTTPLogin err:" + ret);
-							cmdData.CommandText ="insert into Msg_MyNewLog(log_time,log_title) values('" +System.DateTime.Now.ToString()+ "','"+ym.Message(ret).ToString()+"')";
+							cmdData.CommandText ="insert into Msg_MyNewLog(log_time,log_title) values('" +System.DateTime.Now.ToString()+ "','"+ym.Message(ret)+"')";
 							cmdData.ExecuteNonQuery();
 							ym.YM_UnRegister(strUserName);
 						}

@@ -101,11 +101,11 @@ namespace Vallanor.SendSMS
 					}
 					if (node.Attributes.GetNamedItem("key").Value == "DatabaseUser" )
 					{
-						node.Attributes.GetNamedItem("value").Value = new Kmdes().km_encrypt(DatabaseUser,key).ToString();
+						node.Attributes.GetNamedItem("value").Value = new Kmdes().km_encrypt(DatabaseUser,key);
 					}
 					if (node.Attributes.GetNamedItem("key").Value == "DatabasePsss" )
 					{
-						node.Attributes.GetNamedItem("value").Value = new Kmdes().km_encrypt(DatabasePsss,key).ToString();
+						node.Attributes.GetNamedItem("value").Value = new Kmdes().km_encrypt(DatabasePsss,key);
 					}
 					if (node.Attributes.GetNamedItem("key").Value == "DatabaseName" )
 					{
@@ -117,11 +117,11 @@ namespace Vallanor.SendSMS
 					}
 					if (node.Attributes.GetNamedItem("key").Value == "strUserName" )
 					{
-						node.Attributes.GetNamedItem("value").Value = new Kmdes().km_encrypt(strjlid+":"+strUserName,key).ToString();
+						node.Attributes.GetNamedItem("value").Value = new Kmdes().km_encrypt(strjlid+":"+strUserName,key);
 					}
 					if (node.Attributes.GetNamedItem("key").Value == "strPassword" )
 					{
-						node.Attributes.GetNamedItem("value").Value = new Kmdes().km_encrypt(strPassword,key).ToString();
+						node.Attributes.GetNamedItem("value").Value = new Kmdes().km_encrypt(strPassword,key);
 					}
 					if (node.Attributes.GetNamedItem("key").Value == "DatabaseType" )
 					{
