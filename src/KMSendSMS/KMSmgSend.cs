@@ -542,26 +542,26 @@ protected override void Dispose( bool disposing )
 							{
 								int it=0;
 								string mobile="";
-								string contention="";
+								string content="";
 								string createdatetime="";
 								for(it=0;it<YM.index;it++)
 								{
-									mobile=YM.Mobiles1[it];
-									contention=YM.Contention1[it];
-									createdatetime=YM.Createdatetime1[it];
-									WriteLog(it+"|"+pnMsgID+"|"+mobile+"|"+contention+"|"+createdatetime+"|"+strUserName);
+									mobile=YM.Mobiles[it];
+									content=YM.Contents[it];
+									createdatetime=YM.Createdatetimes[it];
+									WriteLog(it+"|"+pnMsgID+"|"+mobile+"|"+content+"|"+createdatetime+"|"+strUserName);
 									if (strDBType=="SQL_SERVER")
 									{
 										cmdData.CommandText="if not exists(select 1 from Msg_From where Msg_From=? and  Msg_Title=? and Msg_time= ? ) \r\n\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\tinsert into Msg_From_Temp(Msg_From,Msg_Title,Msg_time,Msg_User_no) values(?,?,?,?)\r\n\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t\t";
-										ParamCommand(conData, cmdData.CommandText, mobile, contention, createdatetime, mobile, contention, createdatetime, strUserName).ExecuteNonQuery();
+										ParamCommand(conData, cmdData.CommandText, mobile, content, createdatetime, mobile, content, createdatetime, strUserName).ExecuteNonQuery();
 									}
 									else if (strDBType=="ORACLE")
 									{
 										cmdData.CommandText="select count(*) from Msg_From where Msg_From=? and Msg_Title=? and Msg_time=?";
-										if (Convert.ToInt32(ParamCommand(conData, cmdData.CommandText, mobile, contention, createdatetime).ExecuteScalar())==0)
+										if (Convert.ToInt32(ParamCommand(conData, cmdData.CommandText, mobile, content, createdatetime).ExecuteScalar())==0)
 										{
 											cmdData.CommandText="insert into Msg_From_Temp(Msg_Id,Msg_From,Msg_Title,Msg_time,Msg_User_no) values("+(lngFixID+it+1)+",?,?,?,?)";
-											ParamCommand(conData, cmdData.CommandText, YM.Mobiles1[it], YM.Contention1[it], YM.Createdatetime1[it], strUserName).ExecuteNonQuery();
+											ParamCommand(conData, cmdData.CommandText, YM.Mobiles[it], YM.Contents[it], YM.Createdatetimes[it], strUserName).ExecuteNonQuery();
 										}
 									}
 								}

@@ -91,9 +91,9 @@ namespace Vallanor.SendSMS
 		public delegate void delegSMSReportEx(ref long seq,string mobile, string errorCode,string serviceCodeAdd,string reportType,ref int flag);
 		
 		private OleDbConnection conData = new OleDbConnection();
-		public static string[] Mobiles1 = new string[10000];
-		public static string[] Contention1 = new string[10000];
-		public static string[] Createdatetime1 = new string[10000];
+		public static string[] Mobiles = new string[10000];
+		public static string[] Contents = new string[10000];
+		public static string[] Createdatetimes = new string[10000];
 		public static int index = -1;
 
 		delegSMSReport		mySmsReport		 = new delegSMSReport(getSMSReport);
@@ -262,11 +262,11 @@ namespace Vallanor.SendSMS
 				{
 					index = 0;
 				}
-				if (index < Mobiles1.Length && index < Contention1.Length && index < Createdatetime1.Length)
+				if (index < Mobiles.Length && index < Contents.Length && index < Createdatetimes.Length)
 				{
-					Mobiles1   [index] = mobile;				//短信发送号码或手机号码；
-					Contention1[index] = ct;					//短信内容—已经是GBK，不需要转换了；
-					Createdatetime1[index] = sd;			//短信发送日期
+					Mobiles[index] = mobile;				//短信发送号码或手机号码；
+					Contents[index] = ct;					//短信内容—已经是GBK，不需要转换了；
+					Createdatetimes[index] = sd;			//短信发送日期
 					index++;
 				}
 			}
