@@ -477,15 +477,15 @@ protected override void Dispose( bool disposing )
 							
 							
 							StringBuilder strMobile =new StringBuilder(21);
-							StringBuilder strSrcTermId =new StringBuilder(20);
+							StringBuilder strCreateTime =new StringBuilder(20);
 							StringBuilder strContent =new StringBuilder(225);
 							strMobile.Length =21;
-							strSrcTermId.Length =20;
+							strCreateTime.Length =20;
 							strContent.Length =225;
 							while (ret > 0)
 							{
 								
-								retget = jl.GetOneSM(pHandle, ref pnMsgID, strMobile, strSrcTermId, strContent);
+								retget = jl.GetOneSM(pHandle, ref pnMsgID, strMobile, strCreateTime, strContent);
 								while (retget > 0)
 								{
 									if(pnMsgID!=10000)
@@ -493,7 +493,7 @@ protected override void Dispose( bool disposing )
 										if (strDBType=="SQL_SERVER")
 										{
 											cmdData.CommandText="set identity_insert Msg_From_Temp on if not exists(select 1 from Msg_From_Temp where msg_id="+pnMsgID+" ) insert into Msg_From_Temp(Msg_Id,Msg_From,Msg_Title,Msg_time,Msg_User_no) values("+pnMsgID+",?,?,?,?)";
-											ParamCommand(conData, cmdData.CommandText, strMobile.ToString(), strContent.ToString(), strSrcTermId.ToString(), strUserName).ExecuteNonQuery();
+											ParamCommand(conData, cmdData.CommandText, strMobile.ToString(), strContent.ToString(), strCreateTime.ToString(), strUserName).ExecuteNonQuery();
 										}
 										else if (strDBType=="ORACLE")
 										{
@@ -501,11 +501,11 @@ protected override void Dispose( bool disposing )
 											if (Convert.ToInt32(cmdData.ExecuteScalar())==0)
 											{
 												cmdData.CommandText="insert into Msg_From_Temp(Msg_Id,Msg_From,Msg_Title,Msg_time,Msg_User_no) values("+pnMsgID+",?,?,?,?)";
-												ParamCommand(conData, cmdData.CommandText, strMobile.ToString(), strContent.ToString(), strSrcTermId.ToString(), strUserName).ExecuteNonQuery();
+												ParamCommand(conData, cmdData.CommandText, strMobile.ToString(), strContent.ToString(), strCreateTime.ToString(), strUserName).ExecuteNonQuery();
 											}
 										}
 									}
-									retget = jl.GetOneSM(pHandle, ref pnMsgID, strMobile, strSrcTermId, strContent);
+									retget = jl.GetOneSM(pHandle, ref pnMsgID, strMobile, strCreateTime, strContent);
 								}
 								if (retget == -11)
 								{
