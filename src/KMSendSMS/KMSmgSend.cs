@@ -408,8 +408,8 @@ protected override void Dispose( bool disposing )
 										}
 										else
 										{
-											string ParternMobile="^((13[0-9]|14[0-9]|15[0-9]|18[0-9])\\d{8})(,((13[0-9]|14[0-9]|15[0-9]|18[0-9])\\d{8}))*,?$";
-											Regex regexPhoneNo=new Regex(ParternMobile);
+											string PatternMobile="^((13[0-9]|14[0-9]|15[0-9]|18[0-9])\\d{8})(,((13[0-9]|14[0-9]|15[0-9]|18[0-9])\\d{8}))*,?$";
+											Regex regexPhoneNo=new Regex(PatternMobile);
 											if (!regexPhoneNo.IsMatch(_row[1].ToString()))
 											{
 												cmdData.CommandText="delete from Msg_to_temp where msg_id = " + _row[0].ToString();

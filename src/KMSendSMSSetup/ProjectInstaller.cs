@@ -156,7 +156,7 @@ namespace Vallanor.SendSMS
 		/// <summary>
 		/// 修改数据库，若表不存在，创建
 		/// </summary>
-		private void MdifyDataBase(string dbServer,string dbName,string user,string passWord)
+		private void ModifyDataBase(string dbServer,string dbName,string user,string passWord)
 		{
 			string conString=string.Empty;
 			conString="Provider=SQLOLEDB.1;Persist Security Info=False;User ID="+user+";Password="+passWord+";Initial Catalog="+dbName+";Data Source="+dbServer;
@@ -168,13 +168,13 @@ namespace Vallanor.SendSMS
 
 			string sqlT="select count(*) from sysobjects where id = object_id('Msg_From') and type = 'U'";
 
-			bool isTrue=true;
+			bool tableExists=true;
 			try			
 			{				
 				conData.Open();				
 			
 				comData.CommandText=sqlT;
-				isTrue=Convert.ToInt32(comData.ExecuteScalar())>0;
+				tableExists=Convert.ToInt32(comData.ExecuteScalar())>0;
 			}
 			catch
 			{}
@@ -183,7 +183,7 @@ namespace Vallanor.SendSMS
 				conData.Close();
 			}
 			
-			if(!isTrue)
+			if(!tableExists)
 			{
 				CreateTable(conString);
 			}
@@ -321,11 +321,11 @@ namespace Vallanor.SendSMS
 			{
 				comData.ExecuteNonQuery();
 				
-				string triggerTADA="CREATE trigger TDA_MSG_From_temp on MSG_From_temp for delete as\r\n\t\t\t\t\t\t\t\t\tbegin\r\n\t\t\t\t\t\t\t\t\tInsert Into Msg_From\r\n\t\t\t\t\t\t\t\t\t\tselect * from deleted where Msg_From > char(20) and msg_id not in (select msg_id from Msg_From)\r\n\t\t\t\t\t\t\t\t\tend\r\n\t\t\t\t\t\t\t\t";
-				comData.CommandText=triggerTADA;
+				string triggerFromTemp="CREATE trigger TDA_MSG_From_temp on MSG_From_temp for delete as\r\n\t\t\t\t\t\t\t\t\tbegin\r\n\t\t\t\t\t\t\t\t\tInsert Into Msg_From\r\n\t\t\t\t\t\t\t\t\t\tselect * from deleted where Msg_From > char(20) and msg_id not in (select msg_id from Msg_From)\r\n\t\t\t\t\t\t\t\t\tend\r\n\t\t\t\t\t\t\t\t";
+				comData.CommandText=triggerFromTemp;
 				comData.ExecuteNonQuery();
-				string triggerTATOD="create trigger TDA_MSG_TO_temp on dbo.Msg_To_Temp for delete as\r\n\t\t\t\t\t\t\t\t\tbegin\r\n\t\t\t\t\t\t\t\t\tInsert Into Msg_TO select * from deleted;\r\n\t\t\t\t\t\t\t\t\tend\r\n\t\t\t\t\t\t\t\t";
-				comData.CommandText=triggerTATOD;
+				string triggerToTemp="create trigger TDA_MSG_TO_temp on dbo.Msg_To_Temp for delete as\r\n\t\t\t\t\t\t\t\t\tbegin\r\n\t\t\t\t\t\t\t\t\tInsert Into Msg_TO select * from deleted;\r\n\t\t\t\t\t\t\t\t\tend\r\n\t\t\t\t\t\t\t\t";
+				comData.CommandText=triggerToTemp;
 				comData.ExecuteNonQuery();
 			}
 			catch(Exception ex)
@@ -390,7 +390,7 @@ namespace Vallanor.SendSMS
 			//修改数据库
 			try
 			{
-				MdifyDataBase(Context.Parameters["DatabaseServer"],Context.Parameters["DatabaseName"],Context.Parameters["DatabaseUser"],Context.Parameters["DatabasePsss"]);
+				ModifyDataBase(Context.Parameters["DatabaseServer"],Context.Parameters["DatabaseName"],Context.Parameters["DatabaseUser"],Context.Parameters["DatabasePsss"]);
 			}
 			catch(Exception)
 			{
